@@ -17,7 +17,6 @@ namespace WCFClientGenerator
             "Replay." + classNamePrefix + ".Client", "I" + contractName.Substring(1) + classNamePrefix + "Client")
         {
             _outputPath = outputPath;
-            Namespace.Imports.Add(new CodeNamespaceImport("System"));
 
             Class.IsInterface = true;
 
@@ -36,17 +35,17 @@ namespace WCFClientGenerator
         {
             Namespace.Imports.Add(new CodeNamespaceImport(type.Namespace));
 
-            var methodParameters = type.GetMethods();
+            var methods = type.GetMethods();
 
-            foreach (var info1 in methodParameters)
+            foreach (var methodInfo in methods)
             {
                 // Every return and parameter type's namespace is imported so the copied signatures
                 // resolve.
-                Namespace.Imports.Add(new CodeNamespaceImport(info1.ReturnType.Namespace));
+                Namespace.Imports.Add(new CodeNamespaceImport(methodInfo.ReturnType.Namespace));
 
-                foreach (var info in info1.GetParameters())
+                foreach (var param in methodInfo.GetParameters())
                 {
-                    Namespace.Imports.Add(new CodeNamespaceImport(info.ParameterType.Namespace));
+                    Namespace.Imports.Add(new CodeNamespaceImport(param.ParameterType.Namespace));
                 }
             }
 
