@@ -94,10 +94,10 @@ namespace WCFClientGenerator
 
             foreach (var methodInfo in methods)
             {
-                var customParams = methodInfo.GetCustomAttributes(true);
+                var customAttributes = methodInfo.GetCustomAttributes(true);
 
-                var methodHasOneWayAttribute = customParams.Any(atr => atr is OneWayAttribute);
-                var methodHasAsyncCachedAttribute = customParams.Any(atr => atr is AsyncCachedAttribute);
+                var methodHasOneWayAttribute = customAttributes.Any(atr => atr is OneWayAttribute);
+                var methodHasAsyncCachedAttribute = customAttributes.Any(atr => atr is AsyncCachedAttribute);
 
                 // OneWay methods must return void. This is checked before any code is generated,
                 // so a bad contract fails the build instead of producing a half-built client.
@@ -115,12 +115,12 @@ namespace WCFClientGenerator
                 };
                 method.Attributes = MemberAttributes.Public | MemberAttributes.Final;
 
-                var regularMethodParameters = methodInfo.GetParameters();
+                var methodParameters = methodInfo.GetParameters();
                 // Parameters that carry any attribute, such as stream markers, are left out of the
-                // generated signature. They still count in regularMethodParameters for the stream
+                // generated signature. They still count in methodParameters for the stream
                 // checks below.
                 var parameters =
-                    regularMethodParameters.Where(p => p.GetCustomAttributes(false).Length == 0).ToArray();
+                    methodParameters.Where(p => p.GetCustomAttributes(false).Length == 0).ToArray();
 
                 foreach (var param in parameters)
                 {
@@ -128,10 +128,10 @@ namespace WCFClientGenerator
                 }
 
                 var requestStreamAttributePresent =
-                    regularMethodParameters.Any(p => p.GetCustomAttributes(typeof(RequestStreamAttribute), false).Any());
+                    methodParameters.Any(p => p.GetCustomAttributes(typeof(RequestStreamAttribute), false).Any());
                 var responseStreamAttributePresent =
-                    regularMethodParameters.Any(p => p.GetCustomAttributes(typeof(ResponseStreamAttribute), false).Any());
-                var streamParameterPresent = regularMethodParameters.Any(p => p.ParameterType == typeof(Stream));
+                    methodParameters.Any(p => p.GetCustomAttributes(typeof(ResponseStreamAttribute), false).Any());
+                var streamParameterPresent = methodParameters.Any(p => p.ParameterType == typeof(Stream));
 
                 // OneWay methods cannot use streams in either direction. This check runs before
                 // the stream-usage check, so its error message is the one reported first.
@@ -148,7 +148,7 @@ namespace WCFClientGenerator
                 {
                     VerifyCorrectStreamUsage(
                         methodInfo.Name,
-                        regularMethodParameters,
+                        methodParameters,
                         requestStreamAttributePresent,
                         responseStreamAttributePresent);
                 }
@@ -371,7 +371,7 @@ namespace WCFClientGenerator
             Type type,
             MethodInfo methodInfo,
             ParameterInfo[] parameters,
-            IEnumerable<object> customParams,
+            IEnumerable<object> customAttributes,
             bool requestStream,
             bool responseStream,
             bool cached,
@@ -427,7 +427,7 @@ namespace WCFClientGenerator
                 method.Parameters.Add(new CodeParameterDeclarationExpression(typeof(HttpContent), "content"));
             }
 
-            var post = customParams.OfType<WebInvokeAttribute>();
+            var post = customAttributes.OfType<WebInvokeAttribute>();
             // Cached async variants are produced only for GET. If a method also has WebInvoke, it
             // returns here before the method is added, so no StartCached member exists for it.
             if (cached && post.Any())
@@ -440,7 +440,7 @@ namespace WCFClientGenerator
                 this.HandleParameter(type, method, methodInfo, parameters, attr.UriTemplate, attr.Method, true, requestStream, responseStream, cached, methodHasOneWayAttribute, false);
             }
 
-            var gets = customParams.OfType<WebGetAttribute>();
+            var gets = customAttributes.OfType<WebGetAttribute>();
             foreach (var attr in gets)
             {
                 this.HandleParameter(
@@ -466,14 +466,14 @@ namespace WCFClientGenerator
         /// WebGet. A method gets none of them if any parameter is a data contract or an enum type.
         /// </summary>
         private void GetCacheMethods(
-            Type type, MethodInfo methodInfo, ParameterInfo[] parameters, IEnumerable<object> customParams, bool methodHasOneWayAttribute)
+            Type type, MethodInfo methodInfo, ParameterInfo[] parameters, IEnumerable<object> customAttributes, bool methodHasOneWayAttribute)
         {
             if (methodInfo.ReturnType == typeof(void) || methodHasOneWayAttribute)
             {
                 return;
             }
 
-            var get = customParams.OfType<WebGetAttribute>();
+            var get = customAttributes.OfType<WebGetAttribute>();
 
             if (!get.Any())
             {
@@ -523,7 +523,7 @@ namespace WCFClientGenerator
 
             // The async cached variant is generated without stream flags, because the cached path
             // is only reached for methods that have no body parameter.
-            this.GetAsynchMethods(type, methodInfo, parameters, customParams, false, false, true, methodHasOneWayAttribute);
+            this.GetAsynchMethods(type, methodInfo, parameters, customAttributes, false, false, true, methodHasOneWayAttribute);
         }
 
         private void HandleParameter(
@@ -581,7 +581,7 @@ namespace WCFClientGenerator
 
             if (responseStream || requestStream)
             {
-                var isSimpleParameter = false;
+                var isBodyParameter = false;
 
                 foreach (var param in parameters)
                 {
@@ -590,21 +590,21 @@ namespace WCFClientGenerator
                     var attrib = paramType.GetCustomAttributes(false);
 
                     var dataContract = attrib.OfType<DataContractAttribute>();
-                    var xmlSerializableType =
+                    var collectionDataContract =
                         paramType.GetCustomAttributes(false).OfType<CollectionDataContractAttribute>();
 
-                    // Once isSimpleParameter is set to true it is never cleared. The first
+                    // Once isBodyParameter is set to true it is never cleared. The first
                     // qualifying parameter therefore decides the body, and later parameters are
                     // never checked.
-                    if (dataContract.Any() || xmlSerializableType.Any())
+                    if (dataContract.Any() || collectionDataContract.Any())
                     {
-                        isSimpleParameter = true;
+                        isBodyParameter = true;
                     }
                     else
                     {
                         if (paramType.IsEnum)
                         {
-                            isSimpleParameter = true;
+                            isBodyParameter = true;
                         }
 
                         // A lone string parameter becomes the request body only when the template
@@ -612,14 +612,14 @@ namespace WCFClientGenerator
                         // strings are expected to be bound into the URI.
                         if (checkCount == 0 && paramType == typeof(string) && parameters.Length == 1)
                         {
-                            isSimpleParameter = true;
+                            isBodyParameter = true;
                         }
                     }
 
                     // Only the first parameter that qualifies as a body is used. The break stops
                     // the search, so a second body parameter is never counted and the count check
                     // at the end throws.
-                    if (isSimpleParameter)
+                    if (isBodyParameter)
                     {
                         checkCount++;
                         if (responseStream)
@@ -663,7 +663,7 @@ namespace WCFClientGenerator
 
                 // This path runs when no parameter is sent as a body. With a request stream the
                 // supplied HttpContent is used; otherwise the call is bound to the URI only.
-                if (!isSimpleParameter)
+                if (!isBodyParameter)
                 {
                     if (responseStream)
                     {
@@ -718,7 +718,7 @@ namespace WCFClientGenerator
             }
             else
             {
-                var isSimpleParameter = false;
+                var isBodyParameter = false;
 
                 foreach (var param in parameters)
                 {
@@ -727,27 +727,27 @@ namespace WCFClientGenerator
                     var attrib = paramType.GetCustomAttributes(false);
 
                     var dataContract = attrib.OfType<DataContractAttribute>();
-                    var xmlSerializableType =
+                    var collectionDataContract =
                         paramType.GetCustomAttributes(false).OfType<CollectionDataContractAttribute>();
 
-                    if (dataContract.Any() || xmlSerializableType.Any())
+                    if (dataContract.Any() || collectionDataContract.Any())
                     {
-                        isSimpleParameter = true;
+                        isBodyParameter = true;
                     }
                     else
                     {
                         if (paramType.IsEnum)
                         {
-                            isSimpleParameter = true;
+                            isBodyParameter = true;
                         }
 
                         if (checkCount == 0 && paramType == typeof(string) && parameters.Length == 1)
                         {
-                            isSimpleParameter = true;
+                            isBodyParameter = true;
                         }
                     }
 
-                    if (isSimpleParameter)
+                    if (isBodyParameter)
                     {
                         checkCount++;
 
@@ -895,7 +895,7 @@ namespace WCFClientGenerator
                     }
                 }
 
-                if (!isSimpleParameter)
+                if (!isBodyParameter)
                 {
                     if (methodInfo.ReturnType == typeof(void))
                     {
