@@ -775,8 +775,8 @@ namespace WCFClientGenerator
                             }
                             else if (asynch)
                             {
-                                // Void async calls are timed as synchronous calls, so the end mark
-                                // is written right after the task starts, not when it completes.
+                                // Void async calls return the started Task, and the end mark is
+                                // chained onto it as for the other async calls.
                                 AddConditionalExpression(
                                     codeMember,
                                     "DoInMemoryCalls",
